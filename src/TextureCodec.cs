@@ -639,7 +639,7 @@ public static class TextureCodec
                                     {
                                         continue;
                                     }
-                                    ushort index = (ushort)((data[offset] << 8 | data[offset + 1]) & 262143);
+                                    ushort index = (ushort)((data[offset] << 8 | data[offset + 1]) & 16383);
                                     pixels[stride * y + x * 3] = paletteSet.Colors[index].B;
                                     pixels[stride * y + x * 3 + 1] = paletteSet.Colors[index].G;
                                     pixels[stride * y + x * 3 + 2] = paletteSet.Colors[index].R;
@@ -673,7 +673,7 @@ public static class TextureCodec
         int index = 0;
         while (index < data.Length)
         {
-            value = (ushort)((data[index] << 8 | data[index + 1]) & 262143);
+            value = (ushort)((data[index] << 8 | data[index + 1]) & 16383);
             if (value > maxValue)
             {
                 maxValue = value;
@@ -704,7 +704,7 @@ public static class TextureCodec
                                 {
                                     continue;
                                 }
-                                ushort sample = (ushort)((data[offset] << 8 | data[offset + 1]) & 262143);
+                                ushort sample = (ushort)((data[offset] << 8 | data[offset + 1]) & 16383);
                                 pixels[stride * y + x] = (byte)(255f / maxValue * sample);
                             }
                         }

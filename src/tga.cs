@@ -129,6 +129,8 @@ public sealed class TgaImage
 		this._palette_format = LoadState.Failed;
 		this._palette_entries_count = 0;
 		this._palette_data_size = 0;
+		this._bitmaps = null;
+		this._palettes = null;
 
 		TgaContents contents = ReadContents( stream );
 		if ( contents == null )
@@ -255,7 +257,7 @@ public sealed class TgaImage
 						contents.TextureFormatName = ShiftJis.GetString( data, 0, length );
 						break;
 					case "nw4r_mpl":
-						contents.MipmapCount = Int32.Parse( ShiftJis.GetString( data, 0, length ) );
+						Int32.TryParse( ShiftJis.GetString( data, 0, length ), out contents.MipmapCount );
 						break;
 					case "nw4r_txd":
 						contents.ImageData = data;
@@ -283,6 +285,7 @@ public sealed class TgaImage
 	public static bool HasValidHeader
 	    ( FileStream stream )
 	{
+		stream.Seek( 0L, SeekOrigin.Begin );
 		return ( FindContentsOffset( stream ) != -1 ? true : false );
 	}
 

@@ -162,6 +162,8 @@ public class TgaImageTests
         data[1] = 1;
         data[3] = 2;
         data[29] = 2;
+        data[30] = 0xC0;
+        data[31] = 1;
         TgaImage image = LoadPaletted("c14", 4, 4, data, "rgb5a3", new byte[] { 0x00, 0x00, 0x3A, 0x5F, 0xFC, 0x1F });
 
         TgaFile.Pixel(image.Image, 0, 0, 170, 85, 255);
@@ -169,6 +171,7 @@ public class TgaImageTests
         TgaFile.Pixel(image.Image, 1, 0, 255, 0, 255);
         TgaFile.Grey(image.AlphaImage, 1, 0, 255);
         TgaFile.Pixel(image.Image, 2, 3, 255, 0, 255);
+        TgaFile.Pixel(image.Image, 3, 3, 170, 85, 255);
     }
 
     [Fact]
