@@ -19,7 +19,7 @@ public static class TextureCodec
             Bitmap bitmap = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 16);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
+                byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
                 int stride = bitmapLock.LockedData().Stride;
                 int offset = 0;
                 for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -66,7 +66,7 @@ public static class TextureCodec
             Bitmap bitmap = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 256);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
+                byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
                 int stride = bitmapLock.LockedData().Stride;
                 int offset = 0;
                 for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -115,8 +115,8 @@ public static class TextureCodec
             {
                 using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)(void*)bitmapLock2.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -167,8 +167,8 @@ public static class TextureCodec
             {
                 using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)(void*)bitmapLock2.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -216,7 +216,7 @@ public static class TextureCodec
             Bitmap bitmap = new Bitmap(layout.ImageWidth(), layout.ImageHeight(), PixelFormat.Format16bppRgb565);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                ushort* pixels = (ushort*)(void*)bitmapLock.LockedData().Scan0;
+                ushort* pixels = (ushort*)bitmapLock.LockedData().Scan0;
                 int stride = bitmapLock.LockedData().Stride;
                 int offset = 0;
                 for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -266,8 +266,8 @@ public static class TextureCodec
             {
                 using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
-                    ushort* pixels = (ushort*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* alphaPixels = (byte*)(void*)alphaLock.LockedData().Scan0;
+                    ushort* pixels = (ushort*)bitmapLock.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int alphaStride = alphaLock.LockedData().Stride;
                     int offset = 0;
@@ -328,8 +328,8 @@ public static class TextureCodec
             {
                 using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* alphaPixels = (byte*)(void*)alphaLock.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int alphaStride = alphaLock.LockedData().Stride;
                     int offset = 0;
@@ -394,8 +394,8 @@ public static class TextureCodec
             {
                 using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* alphaPixels = (byte*)(void*)alphaLock.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int alphaStride = alphaLock.LockedData().Stride;
                     int offset = 0;
@@ -620,8 +620,8 @@ public static class TextureCodec
             {
                 using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)(void*)bitmapLock2.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -686,7 +686,7 @@ public static class TextureCodec
             Bitmap bitmap = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 256);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
+                byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
                 int stride = bitmapLock.LockedData().Stride;
                 int offset = 0;
                 for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -736,8 +736,8 @@ public static class TextureCodec
             {
                 using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
                 {
-                    byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)(void*)bitmapLock2.LockedData().Scan0;
+                    byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
+                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int stride2 = bitmapLock2.LockedData().Stride;
                     for (int y = 0; y < 128; y++)
@@ -790,7 +790,7 @@ public static class TextureCodec
             bitmap = new Bitmap(side, side, PixelFormat.Format8bppIndexed);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                byte* pixels = (byte*)(void*)bitmapLock.LockedData().Scan0;
+                byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
                 int stride = bitmapLock.LockedData().Stride;
                 for (int y = 0; y < side; y++)
                 {
@@ -895,7 +895,7 @@ public static class TextureCodec
         int top = 0;
         using (TextureCodec.BitmapLock targetLock = new TextureCodec.BitmapLock(target))
         {
-            byte* pixels = (byte*)(void*)targetLock.LockedData().Scan0;
+            byte* pixels = (byte*)targetLock.LockedData().Scan0;
             int stride = targetLock.LockedData().Stride;
             for (int i = 0; i < frames.Length; i++)
             {
@@ -903,7 +903,7 @@ public static class TextureCodec
                 Color[] entries = bitmap.Palette.Entries;
                 using (TextureCodec.BitmapLock frameLock = new TextureCodec.BitmapLock(bitmap))
                 {
-                    byte* source = (byte*)(void*)frameLock.LockedData().Scan0;
+                    byte* source = (byte*)frameLock.LockedData().Scan0;
                     int sourceStride = frameLock.LockedData().Stride;
                     for (int y = 0; y < bitmap.Height; y++)
                     {
@@ -934,14 +934,14 @@ public static class TextureCodec
         int top = 0;
         using (TextureCodec.BitmapLock targetLock = new TextureCodec.BitmapLock(target))
         {
-            byte* pixels = (byte*)(void*)targetLock.LockedData().Scan0;
+            byte* pixels = (byte*)targetLock.LockedData().Scan0;
             int stride = targetLock.LockedData().Stride;
             for (int i = 0; i < frames.Length; i++)
             {
                 Bitmap bitmap = frames[i];
                 using (TextureCodec.BitmapLock frameLock = new TextureCodec.BitmapLock(bitmap))
                 {
-                    ushort* source = (ushort*)(void*)frameLock.LockedData().Scan0;
+                    ushort* source = (ushort*)frameLock.LockedData().Scan0;
                     int sourceStride = frameLock.LockedData().Stride;
                     for (int y = 0; y < bitmap.Height; y++)
                     {
@@ -972,14 +972,14 @@ public static class TextureCodec
         int top = 0;
         using (TextureCodec.BitmapLock targetLock = new TextureCodec.BitmapLock(target))
         {
-            byte* pixels = (byte*)(void*)targetLock.LockedData().Scan0;
+            byte* pixels = (byte*)targetLock.LockedData().Scan0;
             int stride = targetLock.LockedData().Stride;
             for (int i = 0; i < frames.Length; i++)
             {
                 Bitmap bitmap = frames[i];
                 using (TextureCodec.BitmapLock frameLock = new TextureCodec.BitmapLock(bitmap))
                 {
-                    ushort* source = (ushort*)(void*)frameLock.LockedData().Scan0;
+                    ushort* source = (ushort*)frameLock.LockedData().Scan0;
                     int sourceStride = frameLock.LockedData().Stride;
                     for (int y = 0; y < bitmap.Height; y++)
                     {
@@ -1010,14 +1010,14 @@ public static class TextureCodec
         int top = 0;
         using (TextureCodec.BitmapLock targetLock = new TextureCodec.BitmapLock(target))
         {
-            byte* pixels = (byte*)(void*)targetLock.LockedData().Scan0;
+            byte* pixels = (byte*)targetLock.LockedData().Scan0;
             int stride = targetLock.LockedData().Stride;
             for (int i = 0; i < frames.Length; i++)
             {
                 Bitmap bitmap = frames[i];
                 using (TextureCodec.BitmapLock frameLock = new TextureCodec.BitmapLock(bitmap))
                 {
-                    byte* source = (byte*)(void*)frameLock.LockedData().Scan0;
+                    byte* source = (byte*)frameLock.LockedData().Scan0;
                     int sourceStride = frameLock.LockedData().Stride;
                     for (int y = 0; y < bitmap.Height; y++)
                     {
@@ -1048,8 +1048,8 @@ public static class TextureCodec
         int i = 0;
         while (i < values.Length)
         {
-            array[i * 2] = (byte)(((int)values[i] & 65280) >> 8);
-            array[i * 2 + 1] = (byte)((int)values[i] & 255);
+            array[i * 2] = (byte)((values[i] & 65280) >> 8);
+            array[i * 2 + 1] = (byte)(values[i] & 255);
             i++;
         }
         return array;
@@ -1061,10 +1061,10 @@ public static class TextureCodec
         int i = 0;
         while (i < values.Length)
         {
-            array[i * 4] = (byte)(((ulong)values[i] & 4278190080uL) >> 24);
-            array[i * 4 + 1] = (byte)(((ulong)values[i] & 16711680uL) >> 16);
-            array[i * 4 + 2] = (byte)(((ulong)values[i] & 65280uL) >> 8);
-            array[i * 4 + 3] = (byte)((ulong)values[i] & 255uL);
+            array[i * 4] = (byte)((values[i] & 4278190080u) >> 24);
+            array[i * 4 + 1] = (byte)((values[i] & 16711680u) >> 16);
+            array[i * 4 + 2] = (byte)((values[i] & 65280u) >> 8);
+            array[i * 4 + 3] = (byte)(values[i] & 255u);
             i++;
         }
         return array;
@@ -1083,11 +1083,11 @@ public static class TextureCodec
     private static void FillGrayscalePalette(ColorPalette palette, int levels)
     {
         int level = 0;
-        double step = 255.0 / (double)(levels - 1);
+        double step = 255.0 / (levels - 1);
         int i = 0;
         while (i < levels - 1)
         {
-            level = (int)Math.Round((double)i * step);
+            level = (int)Math.Round(i * step);
             palette.Entries[i] = Color.FromArgb(level, level, level);
             i++;
         }

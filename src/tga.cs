@@ -232,7 +232,7 @@ public sealed class TgaImage
 		Int32 height = BitConverter.ToUInt16( buffer, 0 );
 		contents.ImageSize = new Size( width, height );
 
-		long position = stream.Seek( ( long )offset, SeekOrigin.Begin );
+		long position = stream.Seek( offset, SeekOrigin.Begin );
 		while ( position < stream.Length )
 		{
 			byte[] header = new byte[12];
@@ -274,7 +274,7 @@ public sealed class TgaImage
 				}
 			}
 			offset += blockSize;
-			position = stream.Seek( ( long )offset, SeekOrigin.Begin );
+			position = stream.Seek( offset, SeekOrigin.Begin );
 		}
 		return contents;
 	}
@@ -286,7 +286,7 @@ public sealed class TgaImage
 	    ( FileStream stream )
 	{
 		stream.Seek( 0L, SeekOrigin.Begin );
-		return ( FindContentsOffset( stream ) != -1 ? true : false );
+		return FindContentsOffset( stream ) != -1;
 	}
 
 	/// <summary>Returns the file offset of the first texture block, or -1 if the file is not valid.</summary>
@@ -306,7 +306,7 @@ public sealed class TgaImage
 		Int32 offset = id[idLength - 4] << 24 | id[idLength - 3] << 16 | id[idLength - 2] << 8 | id[idLength - 1];
 		if ( offset < 0 )
 			return -1;
-		if ( stream.Seek( ( long )offset, SeekOrigin.Begin ) != offset )
+		if ( stream.Seek( offset, SeekOrigin.Begin ) != offset )
 			return -1;
 
 		byte[] signature = new byte[8];
