@@ -110,13 +110,13 @@ public static class TextureCodec
         for (int frame = 0; frame < frameCount; frame++)
         {
             Bitmap bitmap = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 16);
-            Bitmap bitmap2 = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 16);
+            Bitmap alpha = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 16);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
+                using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
                     byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -135,7 +135,7 @@ public static class TextureCodec
                                         continue;
                                     }
                                     pixels[stride * y + x] = (byte)(data[offset] & 15);
-                                    pixels2[stride * y + x] = (byte)((data[offset] & 240) >> 4);
+                                    alphaPixels[stride * y + x] = (byte)((data[offset] & 240) >> 4);
                                 }
                             }
                         }
@@ -144,7 +144,7 @@ public static class TextureCodec
                 }
             }
             frames.Add(bitmap);
-            thumbnails.Add(bitmap2);
+            thumbnails.Add(alpha);
             layout.HalveLayout();
         }
         ImageSet imageSet = new ImageSet();
@@ -162,13 +162,13 @@ public static class TextureCodec
         for (int frame = 0; frame < frameCount; frame++)
         {
             Bitmap bitmap = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 256);
-            Bitmap bitmap2 = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 256);
+            Bitmap alpha = CreateGrayscaleBitmap(layout.ImageWidth(), layout.ImageHeight(), 256);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
+                using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
                     byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -187,7 +187,7 @@ public static class TextureCodec
                                         continue;
                                     }
                                     pixels[stride * y + x] = data[offset + 1];
-                                    pixels2[stride * y + x] = data[offset];
+                                    alphaPixels[stride * y + x] = data[offset];
                                 }
                             }
                         }
@@ -196,7 +196,7 @@ public static class TextureCodec
                 }
             }
             frames.Add(bitmap);
-            thumbnails.Add(bitmap2);
+            thumbnails.Add(alpha);
             layout.HalveLayout();
         }
         ImageSet imageSet = new ImageSet();
@@ -497,10 +497,10 @@ public static class TextureCodec
         int j = 0;
         while (j < imageSet.Thumbnails.Length)
         {
-            Bitmap bitmap2 = imageSet.Thumbnails[j];
-            ColorPalette palette2 = bitmap2.Palette;
-            paletteSet.AlternateColors.CopyTo(palette2.Entries, 0);
-            bitmap2.Palette = palette2;
+            Bitmap alpha = imageSet.Thumbnails[j];
+            ColorPalette alphaPalette = alpha.Palette;
+            paletteSet.AlphaColors.CopyTo(alphaPalette.Entries, 0);
+            alpha.Palette = alphaPalette;
             j++;
         }
         return imageSet;
@@ -535,10 +535,10 @@ public static class TextureCodec
         int j = 0;
         while (j < imageSet.Thumbnails.Length)
         {
-            Bitmap bitmap2 = imageSet.Thumbnails[j];
-            ColorPalette palette2 = bitmap2.Palette;
-            TextureCodec.FillGrayscalePalette(palette2, maxIndex + 1);
-            bitmap2.Palette = palette2;
+            Bitmap alpha = imageSet.Thumbnails[j];
+            ColorPalette alphaPalette = alpha.Palette;
+            TextureCodec.FillGrayscalePalette(alphaPalette, maxIndex + 1);
+            alpha.Palette = alphaPalette;
             j++;
         }
         return imageSet;
@@ -560,10 +560,10 @@ public static class TextureCodec
         int j = 0;
         while (j < imageSet.Thumbnails.Length)
         {
-            Bitmap bitmap2 = imageSet.Thumbnails[j];
-            ColorPalette palette2 = bitmap2.Palette;
-            paletteSet.AlternateColors.CopyTo(palette2.Entries, 0);
-            bitmap2.Palette = palette2;
+            Bitmap alpha = imageSet.Thumbnails[j];
+            ColorPalette alphaPalette = alpha.Palette;
+            paletteSet.AlphaColors.CopyTo(alphaPalette.Entries, 0);
+            alpha.Palette = alphaPalette;
             j++;
         }
         return imageSet;
@@ -596,10 +596,10 @@ public static class TextureCodec
         int j = 0;
         while (j < imageSet.Thumbnails.Length)
         {
-            Bitmap bitmap2 = imageSet.Thumbnails[j];
-            ColorPalette palette2 = bitmap2.Palette;
-            TextureCodec.FillGrayscalePalette(palette2, maxIndex + 1);
-            bitmap2.Palette = palette2;
+            Bitmap alpha = imageSet.Thumbnails[j];
+            ColorPalette alphaPalette = alpha.Palette;
+            TextureCodec.FillGrayscalePalette(alphaPalette, maxIndex + 1);
+            alpha.Palette = alphaPalette;
             j++;
         }
         return imageSet;
@@ -615,13 +615,13 @@ public static class TextureCodec
         for (int frame = 0; frame < frameCount; frame++)
         {
             Bitmap bitmap = new Bitmap(layout.ImageWidth(), layout.ImageHeight(), PixelFormat.Format24bppRgb);
-            Bitmap bitmap2 = new Bitmap(layout.ImageWidth(), layout.ImageHeight(), PixelFormat.Format24bppRgb);
+            Bitmap alpha = new Bitmap(layout.ImageWidth(), layout.ImageHeight(), PixelFormat.Format24bppRgb);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
+                using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
                     byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
                     int offset = 0;
                     for (int tileY = 0; tileY < layout.TilesDown(); tileY++)
@@ -643,9 +643,9 @@ public static class TextureCodec
                                     pixels[stride * y + x * 3] = paletteSet.Colors[index].B;
                                     pixels[stride * y + x * 3 + 1] = paletteSet.Colors[index].G;
                                     pixels[stride * y + x * 3 + 2] = paletteSet.Colors[index].R;
-                                    pixels2[stride * y + x * 3] = paletteSet.AlternateColors[index].B;
-                                    pixels2[stride * y + x * 3 + 1] = paletteSet.AlternateColors[index].G;
-                                    pixels2[stride * y + x * 3 + 2] = paletteSet.AlternateColors[index].R;
+                                    alphaPixels[stride * y + x * 3] = paletteSet.AlphaColors[index].B;
+                                    alphaPixels[stride * y + x * 3 + 1] = paletteSet.AlphaColors[index].G;
+                                    alphaPixels[stride * y + x * 3 + 2] = paletteSet.AlphaColors[index].R;
                                 }
                             }
                         }
@@ -654,7 +654,7 @@ public static class TextureCodec
                 }
             }
             frames.Add(bitmap);
-            thumbnails.Add(bitmap2);
+            thumbnails.Add(alpha);
             layout.HalveLayout();
         }
         ImageSet imageSet = new ImageSet();
@@ -726,20 +726,20 @@ public static class TextureCodec
     public static unsafe ImageSet CreateFrameSet(LoadState state, byte[] paletteData)
     {
         Bitmap bitmap = null;
-        Bitmap bitmap2 = null;
+        Bitmap alpha = null;
         TextureCodec.PaletteSet paletteSet = TextureCodec.ReadPalette(state, paletteData);
         if (paletteSet.Count > 256)
         {
             bitmap = new Bitmap(128, 128, PixelFormat.Format32bppArgb);
-            bitmap2 = new Bitmap(128, 128, PixelFormat.Format32bppArgb);
+            alpha = new Bitmap(128, 128, PixelFormat.Format32bppArgb);
             using (BitmapLock bitmapLock = new BitmapLock(bitmap))
             {
-                using (BitmapLock bitmapLock2 = new BitmapLock(bitmap2))
+                using (BitmapLock alphaLock = new BitmapLock(alpha))
                 {
                     byte* pixels = (byte*)bitmapLock.LockedData().Scan0;
-                    byte* pixels2 = (byte*)bitmapLock2.LockedData().Scan0;
+                    byte* alphaPixels = (byte*)alphaLock.LockedData().Scan0;
                     int stride = bitmapLock.LockedData().Stride;
-                    int stride2 = bitmapLock2.LockedData().Stride;
+                    int alphaStride = alphaLock.LockedData().Stride;
                     for (int y = 0; y < 128; y++)
                     {
                         for (int x = 0; x < 128; x++)
@@ -751,10 +751,10 @@ public static class TextureCodec
                                 pixels[stride * y + x * 4 + 1] = byte.MaxValue;
                                 pixels[stride * y + x * 4 + 2] = byte.MaxValue;
                                 pixels[stride * y + x * 4 + 3] = 0;
-                                pixels2[stride2 * y + x * 4] = byte.MaxValue;
-                                pixels2[stride2 * y + x * 4 + 1] = byte.MaxValue;
-                                pixels2[stride2 * y + x * 4 + 2] = byte.MaxValue;
-                                pixels2[stride2 * y + x * 4 + 3] = 0;
+                                alphaPixels[alphaStride * y + x * 4] = byte.MaxValue;
+                                alphaPixels[alphaStride * y + x * 4 + 1] = byte.MaxValue;
+                                alphaPixels[alphaStride * y + x * 4 + 2] = byte.MaxValue;
+                                alphaPixels[alphaStride * y + x * 4 + 3] = 0;
                             }
                             else
                             {
@@ -762,10 +762,10 @@ public static class TextureCodec
                                 pixels[stride * y + x * 4 + 1] = paletteSet.Colors[index].G;
                                 pixels[stride * y + x * 4 + 2] = paletteSet.Colors[index].R;
                                 pixels[stride * y + x * 4 + 3] = byte.MaxValue;
-                                pixels2[stride2 * y + x * 4] = paletteSet.AlternateColors[index].B;
-                                pixels2[stride2 * y + x * 4 + 1] = paletteSet.AlternateColors[index].G;
-                                pixels2[stride2 * y + x * 4 + 2] = paletteSet.AlternateColors[index].R;
-                                pixels2[stride2 * y + x * 4 + 3] = byte.MaxValue;
+                                alphaPixels[alphaStride * y + x * 4] = paletteSet.AlphaColors[index].B;
+                                alphaPixels[alphaStride * y + x * 4 + 1] = paletteSet.AlphaColors[index].G;
+                                alphaPixels[alphaStride * y + x * 4 + 2] = paletteSet.AlphaColors[index].R;
+                                alphaPixels[alphaStride * y + x * 4 + 3] = byte.MaxValue;
                             }
                         }
                     }
@@ -808,7 +808,7 @@ public static class TextureCodec
                     }
                 }
             }
-            bitmap2 = (Bitmap)bitmap.Clone();
+            alpha = (Bitmap)bitmap.Clone();
             ColorPalette palette = bitmap.Palette;
             paletteSet.Colors.CopyTo(palette.Entries, 0);
             if (paletteSet.Colors.Length < 256)
@@ -816,13 +816,13 @@ public static class TextureCodec
                 palette.Entries[255] = Color.FromArgb(0, Color.White);
             }
             bitmap.Palette = palette;
-            ColorPalette palette2 = bitmap2.Palette;
-            paletteSet.AlternateColors.CopyTo(palette2.Entries, 0);
-            if (paletteSet.AlternateColors.Length < 256)
+            ColorPalette alphaPalette = alpha.Palette;
+            paletteSet.AlphaColors.CopyTo(alphaPalette.Entries, 0);
+            if (paletteSet.AlphaColors.Length < 256)
             {
-                palette2.Entries[255] = Color.FromArgb(0, Color.White);
+                alphaPalette.Entries[255] = Color.FromArgb(0, Color.White);
             }
-            bitmap2.Palette = palette2;
+            alpha.Palette = alphaPalette;
         }
         ImageSet imageSet = new ImageSet();
         imageSet.Frames = new Bitmap[]
@@ -831,7 +831,7 @@ public static class TextureCodec
         };
         imageSet.Thumbnails = new Bitmap[]
         {
-            bitmap2
+            alpha
         };
         return imageSet;
     }
@@ -1118,7 +1118,7 @@ public static class TextureCodec
                 for (int i = 0; i < paletteSet.Count; i++)
                 {
                     paletteSet.Colors[i] = Color.FromArgb(paletteData[i * 2 + 1], paletteData[i * 2 + 1], paletteData[i * 2 + 1]);
-                    paletteSet.AlternateColors[i] = Color.FromArgb(paletteData[i * 2], paletteData[i * 2], paletteData[i * 2]);
+                    paletteSet.AlphaColors[i] = Color.FromArgb(paletteData[i * 2], paletteData[i * 2], paletteData[i * 2]);
                 }
                 break;
             case LoadState.Partial:
@@ -1126,7 +1126,7 @@ public static class TextureCodec
                 {
                     value = (ushort)(paletteData[i * 2] << 8 | paletteData[i * 2 + 1]);
                     paletteSet.Colors[i] = Color.FromArgb((value & 63488) >> 8 | (value & 57344) >> 13, (value & 2016) >> 3 | (value & 1536) >> 9, (value & 31) << 3 | (value & 28) >> 2);
-                    paletteSet.AlternateColors[i] = Color.White;
+                    paletteSet.AlphaColors[i] = Color.White;
                 }
                 break;
             case LoadState.Complete:
@@ -1137,12 +1137,12 @@ public static class TextureCodec
                     {
                         paletteSet.Colors[i] = Color.FromArgb((value & 3840) >> 4 | (value & 3840) >> 8, value & 240 | (value & 240) >> 4, (value & 15) << 4 | value & 15);
                         int alpha = (value & 28672) >> 7 | (value & 28672) >> 10 | (value & 24576) >> 13;
-                        paletteSet.AlternateColors[i] = Color.FromArgb(alpha, alpha, alpha);
+                        paletteSet.AlphaColors[i] = Color.FromArgb(alpha, alpha, alpha);
                     }
                     else
                     {
                         paletteSet.Colors[i] = Color.FromArgb((value & 31744) >> 7 | (value & 28672) >> 12, (value & 992) >> 2 | (value & 896) >> 7, (value & 31) << 3 | (value & 28) >> 2);
-                        paletteSet.AlternateColors[i] = Color.White;
+                        paletteSet.AlphaColors[i] = Color.White;
                     }
                 }
                 break;
@@ -1273,13 +1273,13 @@ public static class TextureCodec
 
         public readonly Color[] Colors;
 
-        public readonly Color[] AlternateColors;
+        public readonly Color[] AlphaColors;
 
         public PaletteSet(int count)
         {
             this.Count = count;
             this.Colors = new Color[count];
-            this.AlternateColors = new Color[count];
+            this.AlphaColors = new Color[count];
         }
     }
 }

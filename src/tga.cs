@@ -31,7 +31,7 @@ public sealed class TgaImage
 	/// <summary>Represents the <see cref="Bitmap"/> array.</summary>
 	private Bitmap[] _bitmaps = null;
 	/// <summary>Represents the <see cref="Bitmap"/> array.</summary>
-	private Bitmap[] _palettes = null;
+	private Bitmap[] _alpha_bitmaps = null;
 
 	/// <summary>Returns the texture format of the texture.</summary>
 	/// <value>Returns <see cref="JobState.Invalid"/> if no texture has been loaded.</value>
@@ -106,13 +106,13 @@ public sealed class TgaImage
 	public Bitmap Image { get { return (this._bitmaps != null ? this._bitmaps[0] : null); } }
 	/// <summary>Returns the main alpha level.</summary>
 	/// <value>Returns <see langword="null"/> if no texture has been loaded.</value>
-	public Bitmap AlphaImage { get { return (this._palettes != null ? this._palettes[0] : null); } }
+	public Bitmap AlphaImage { get { return (this._alpha_bitmaps != null ? this._alpha_bitmaps[0] : null); } }
 	/// <summary>Returns a new <see cref="Bitmap"/> array containing all texture MIP-Map levels.</summary>
 	/// <value>Returns <see langword="null"/> if no texture has been loaded.</value>
 	public Bitmap[] Images { get { return this._bitmaps; } }
 	/// <summary>Returns a new <see cref="Bitmap"/> array containing all alpha MIP-Map levels.</summary>
 	/// <value>Returns <see langword="null"/> if no texture has been loaded.</value>
-	public Bitmap[] AlphaImages { get { return this._palettes; } }
+	public Bitmap[] AlphaImages { get { return this._alpha_bitmaps; } }
 
 	/// <summary>Loads the texture (and its palette if present) from an opened <see cref="FileStream"/>.</summary>
 	/// <exception cref="TgaNoAdditionalInformationException">The stream does not hold a valid texture container.</exception>
@@ -130,7 +130,7 @@ public sealed class TgaImage
 		this._palette_entries_count = 0;
 		this._palette_data_size = 0;
 		this._bitmaps = null;
-		this._palettes = null;
+		this._alpha_bitmaps = null;
 
 		TgaContents contents = ReadContents( stream );
 		if ( contents == null )
@@ -208,7 +208,7 @@ public sealed class TgaImage
 				break;
 		}
 		this._bitmaps = set.Frames;
-		this._palettes = set.Thumbnails;
+		this._alpha_bitmaps = set.Thumbnails;
 	}
 
 	/// <summary>Reads the dimensions and all embedded texture blocks from an opened <see cref="FileStream"/>.</summary>
