@@ -485,23 +485,19 @@ public static class TextureCodec
     {
         ImageSet imageSet = TextureCodec.DecodeIndexed4Bpp(size, data, frameCount);
         TextureCodec.PaletteSet paletteSet = TextureCodec.ReadPalette(state, paletteData);
-        int i = 0;
-        while (i < imageSet.Frames.Length)
+        for (int i = 0; i < imageSet.Frames.Length; i++)
         {
             Bitmap bitmap = imageSet.Frames[i];
             ColorPalette palette = bitmap.Palette;
             paletteSet.Colors.CopyTo(palette.Entries, 0);
             bitmap.Palette = palette;
-            i++;
         }
-        int j = 0;
-        while (j < imageSet.Thumbnails.Length)
+        for (int j = 0; j < imageSet.Thumbnails.Length; j++)
         {
             Bitmap alpha = imageSet.Thumbnails[j];
             ColorPalette alphaPalette = alpha.Palette;
             paletteSet.AlphaColors.CopyTo(alphaPalette.Entries, 0);
             alpha.Palette = alphaPalette;
-            j++;
         }
         return imageSet;
     }
@@ -523,23 +519,19 @@ public static class TextureCodec
                 maxIndex = low;
             }
         }
-        int i = 0;
-        while (i < imageSet.Frames.Length)
+        for (int i = 0; i < imageSet.Frames.Length; i++)
         {
             Bitmap bitmap = imageSet.Frames[i];
             ColorPalette palette = bitmap.Palette;
             TextureCodec.FillGrayscalePalette(palette, maxIndex + 1);
             bitmap.Palette = palette;
-            i++;
         }
-        int j = 0;
-        while (j < imageSet.Thumbnails.Length)
+        for (int j = 0; j < imageSet.Thumbnails.Length; j++)
         {
             Bitmap alpha = imageSet.Thumbnails[j];
             ColorPalette alphaPalette = alpha.Palette;
             TextureCodec.FillGrayscalePalette(alphaPalette, maxIndex + 1);
             alpha.Palette = alphaPalette;
-            j++;
         }
         return imageSet;
     }
@@ -548,23 +540,19 @@ public static class TextureCodec
     {
         ImageSet imageSet = TextureCodec.DecodeIndexed8Bpp(size, data, frameCount);
         TextureCodec.PaletteSet paletteSet = TextureCodec.ReadPalette(state, paletteData);
-        int i = 0;
-        while (i < imageSet.Frames.Length)
+        for (int i = 0; i < imageSet.Frames.Length; i++)
         {
             Bitmap bitmap = imageSet.Frames[i];
             ColorPalette palette = bitmap.Palette;
             paletteSet.Colors.CopyTo(palette.Entries, 0);
             bitmap.Palette = palette;
-            i++;
         }
-        int j = 0;
-        while (j < imageSet.Thumbnails.Length)
+        for (int j = 0; j < imageSet.Thumbnails.Length; j++)
         {
             Bitmap alpha = imageSet.Thumbnails[j];
             ColorPalette alphaPalette = alpha.Palette;
             paletteSet.AlphaColors.CopyTo(alphaPalette.Entries, 0);
             alpha.Palette = alphaPalette;
-            j++;
         }
         return imageSet;
     }
@@ -573,34 +561,27 @@ public static class TextureCodec
     {
         ImageSet imageSet = TextureCodec.DecodeIndexed8Bpp(size, data, frameCount);
         int maxIndex = 0;
-        int value = 0;
-        int index = 0;
-        while (index < data.Length)
+        for (int index = 0; index < data.Length; index++)
         {
-            value = data[index];
+            int value = data[index];
             if (value > maxIndex)
             {
                 maxIndex = value;
             }
-            index++;
         }
-        int i = 0;
-        while (i < imageSet.Frames.Length)
+        for (int i = 0; i < imageSet.Frames.Length; i++)
         {
             Bitmap bitmap = imageSet.Frames[i];
             ColorPalette palette = bitmap.Palette;
             TextureCodec.FillGrayscalePalette(palette, maxIndex + 1);
             bitmap.Palette = palette;
-            i++;
         }
-        int j = 0;
-        while (j < imageSet.Thumbnails.Length)
+        for (int j = 0; j < imageSet.Thumbnails.Length; j++)
         {
             Bitmap alpha = imageSet.Thumbnails[j];
             ColorPalette alphaPalette = alpha.Palette;
             TextureCodec.FillGrayscalePalette(alphaPalette, maxIndex + 1);
             alpha.Palette = alphaPalette;
-            j++;
         }
         return imageSet;
     }
@@ -669,16 +650,13 @@ public static class TextureCodec
         List<Bitmap> frames = new List<Bitmap>();
         List<Bitmap> thumbnails = new List<Bitmap>();
         int maxValue = 0;
-        ushort value = 0;
-        int index = 0;
-        while (index < data.Length)
+        for (int index = 0; index < data.Length; index += 2)
         {
-            value = (ushort)((data[index] << 8 | data[index + 1]) & 16383);
+            ushort value = (ushort)((data[index] << 8 | data[index + 1]) & 16383);
             if (value > maxValue)
             {
                 maxValue = value;
             }
-            index += 2;
         }
         int baseOffset = 0;
         for (int frame = 0; frame < frameCount; frame++)
@@ -1045,12 +1023,10 @@ public static class TextureCodec
     public static byte[] ToBigEndianBytes(ushort[] values)
     {
         byte[] array = new byte[values.Length * 2];
-        int i = 0;
-        while (i < values.Length)
+        for (int i = 0; i < values.Length; i++)
         {
             array[i * 2] = (byte)((values[i] & 65280) >> 8);
             array[i * 2 + 1] = (byte)(values[i] & 255);
-            i++;
         }
         return array;
     }
@@ -1058,14 +1034,12 @@ public static class TextureCodec
     public static byte[] UIntsToBytes(uint[] values)
     {
         byte[] array = new byte[values.Length * 4];
-        int i = 0;
-        while (i < values.Length)
+        for (int i = 0; i < values.Length; i++)
         {
             array[i * 4] = (byte)((values[i] & 4278190080u) >> 24);
             array[i * 4 + 1] = (byte)((values[i] & 16711680u) >> 16);
             array[i * 4 + 2] = (byte)((values[i] & 65280u) >> 8);
             array[i * 4 + 3] = (byte)(values[i] & 255u);
-            i++;
         }
         return array;
     }
@@ -1082,20 +1056,15 @@ public static class TextureCodec
 
     private static void FillGrayscalePalette(ColorPalette palette, int levels)
     {
-        int level = 0;
         double step = 255.0 / (levels - 1);
-        int i = 0;
-        while (i < levels - 1)
+        for (int i = 0; i < levels - 1; i++)
         {
-            level = (int)Math.Round(i * step);
+            int level = (int)Math.Round(i * step);
             palette.Entries[i] = Color.FromArgb(level, level, level);
-            i++;
         }
-        int j = levels - 1;
-        while (j < palette.Entries.Length)
+        for (int j = levels - 1; j < palette.Entries.Length; j++)
         {
             palette.Entries[j] = Color.White;
-            j++;
         }
     }
 
@@ -1111,7 +1080,6 @@ public static class TextureCodec
     private static TextureCodec.PaletteSet ReadPalette(LoadState state, byte[] paletteData)
     {
         TextureCodec.PaletteSet paletteSet = new TextureCodec.PaletteSet(paletteData.Length / 2);
-        ushort value = 0;
         switch (state)
         {
             case LoadState.Empty:
@@ -1124,7 +1092,7 @@ public static class TextureCodec
             case LoadState.Partial:
                 for (int i = 0; i < paletteSet.Count; i++)
                 {
-                    value = (ushort)(paletteData[i * 2] << 8 | paletteData[i * 2 + 1]);
+                    ushort value = (ushort)(paletteData[i * 2] << 8 | paletteData[i * 2 + 1]);
                     paletteSet.Colors[i] = Color.FromArgb((value & 63488) >> 8 | (value & 57344) >> 13, (value & 2016) >> 3 | (value & 1536) >> 9, (value & 31) << 3 | (value & 28) >> 2);
                     paletteSet.AlphaColors[i] = Color.White;
                 }
@@ -1132,7 +1100,7 @@ public static class TextureCodec
             case LoadState.Complete:
                 for (int i = 0; i < paletteSet.Count; i++)
                 {
-                    value = (ushort)(paletteData[i * 2] << 8 | paletteData[i * 2 + 1]);
+                    ushort value = (ushort)(paletteData[i * 2] << 8 | paletteData[i * 2 + 1]);
                     if ((value & 32768) == 0)
                     {
                         paletteSet.Colors[i] = Color.FromArgb((value & 3840) >> 4 | (value & 3840) >> 8, value & 240 | (value & 240) >> 4, (value & 15) << 4 | value & 15);
